@@ -470,7 +470,7 @@ namespace SharpBayeux
 
             TaskCompletionSource<bool> completionSource = null;
             if (wait)
-                completionSource = new TaskCompletionSource<bool>();
+                completionSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
             var msg = new Tuple<FayeMessage, TaskCompletionSource<bool>>(dataMessage, completionSource);
             Enqueue(msg);
@@ -574,7 +574,9 @@ namespace SharpBayeux
 
         private async Task<T> ExecuteSynchronousMessage<T>(FayeMessage message, TimeSpan timeoutValue, CancellationToken ct) where T : FayeMessage
         {
-           var completeTask = new TaskCompletionSource<JToken>();
+            // The caller resumes on another thread, so code after the await never holds up the
+            // transport's receiving thread.
+           var completeTask = new TaskCompletionSource<JToken>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (_messageCallbacksLock)
             {
                 // The callback is registered before sending so a reply that arrives before the

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 
 namespace SharpBayeux
@@ -92,5 +93,86 @@ namespace SharpBayeux
 			Successful = successful;
 		}
 	}
+
+    public class HandshakeResponseMessage : HandshakeRequestMessage
+    {
+        public bool Successful { get; set; }
+        public string ClientId { get; set; }
+        public string Error { get; set; }
+    }
+
+    public class SubscriptionRequestMessage : FayeMessage
+    {
+        public string ClientId { get; set; }
+        public string Subscription { get; set; }
+
+        protected SubscriptionRequestMessage()
+        {}
+
+        protected SubscriptionRequestMessage(string channel, string clientId, string subscription, string id) : base(channel, id)
+        {
+            ClientId = clientId;
+            Subscription = subscription;
+        }
+
+        public SubscriptionRequestMessage(string clientId, string subscription, string id)
+            : this(MetaChannel.Subscribe, clientId, subscription, id)
+        {
+        }
+    }
+
+    public class SubscriptionResponseMessage : SubscriptionRequestMessage
+    {
+        public bool Successful { get; set; }
+        public string Error { get; set; }
+    }
+
+    public class UnsubscribeRequestMessage : SubscriptionRequestMessage
+    {
+        protected UnsubscribeRequestMessage()
+        {}
+
+        public UnsubscribeRequestMessage(string clientId, string subscription, string id)
+            : base(MetaChannel.Unsubscribe, clientId, subscription, id)
+        {
+        }
+    }
+
+    public class UnsubscribeResponseMessage : UnsubscribeRequestMessage
+    {
+        public bool Successful { get; set; }
+        public string Error { get; set; }
+    }
+
+    public class ConnectRequestMessage : FayeMessage
+    {
+        public string ClientId { get; set; }
+        public string ConnectionType { get; set; }
+
+        public ConnectRequestMessage(string clientId, string connectionType, string id) : base(MetaChannel.Connect, id)
+        {
+            ClientId = clientId;
+            ConnectionType = connectionType;
+        }
+    }
+
+    /// <summary>
+    /// A message on a data channel; Data holds the JSON itself, so it travels as JSON and not as a
+    /// string.
+    /// </summary>
+    public class DataMessage : FayeMessage
+    {
+        public string ClientId { get; set; }
+        public JToken Data { get; set; }
+
+        public DataMessage()
+        {}
+
+        public DataMessage(string channel, string clientId, string jsonData, string id) : base(channel, id)
+        {
+            ClientId = clientId;
+            Data = jsonData == null ? null : JToken.Parse(jsonData);
+        }
+    }
 
 }

@@ -9,7 +9,7 @@ namespace SharpBayeux.Transports
 {
     public abstract class BaseTransport : BaseConnectable, ITransport
     {
-        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
+        private static readonly NLog.Logger _logger = LogManager.GetCurrentClassLogger();
 
         public event EventHandler<MessageEventArgs> MessageReceived;
             

@@ -16,7 +16,7 @@ namespace SharpBayeux.Transports
     public class WebsocketTransport : BaseTransport
     {
 
-        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
         private WebSocket _socket;
         private bool _retryScheduled;
 
@@ -72,10 +72,14 @@ namespace SharpBayeux.Transports
             {
                 Socket.OnOpen += onOpen;
                 Socket.OnError += onError;
-                // ConnectAsync returns at once; the outcome arrives through the OnOpen or OnError
-                // handlers completing tcs.
-                Socket.ConnectAsync();
+                // The socket connects on another thread (the library's own ConnectAsync needs
+                // BeginInvoke, which .NET does not support); the outcome arrives through the OnOpen
+                // or OnError handlers completing tcs, read once the socket has finished opening.
+                var opening = Task.Run(() => Socket.Connect());
                 OnConnecting();
+                await opening;
+                // A refused connection only closes the socket, without OnOpen or OnError.
+                tcs.TrySetResult(false);
 
                 if (!await tcs.Task)
                 {
@@ -120,7 +124,7 @@ namespace SharpBayeux.Transports
             try
             {
                 Socket.OnClose += onClose;
-                Socket.CloseAsync(CloseStatusCode.Normal);
+                _ = Task.Run(() => Socket.Close(CloseStatusCode.Normal));
                 // A close that does not arrive within one second is logged as non-graceful; the
                 // state becomes Disconnected either way.
                 await tcs.Task.WithTimeout(TimeSpan.FromSeconds(1));

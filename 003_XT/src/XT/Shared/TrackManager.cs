@@ -9,7 +9,7 @@ namespace XT.Shared
 {
     public class TrackManager
     {
-        private const string HOST = "https://live.trackserver.example";
+        private static string HOST => Environment.GetEnvironmentVariable("XT_TRACK_SERVER") ?? "https://live.trackserver.example";
         private const string TRACK_MANAGER_LIST_URL = "/x2tracker/tracks";
         private const string TRACK_SVG_URL = "/x2tracker/tracks/{0}";
 

@@ -1,0 +1,9 @@
+namespace SPAA05.Shared.DataSources
+{
+    public enum ConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Connected
+    }
+}
