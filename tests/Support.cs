@@ -1,9 +1,17 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using Newtonsoft.Json;
+using XT.Shared;
+using Xunit;
+
+// Car colours come from shared pools, and External keeps a static server: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
@@ -18,6 +26,20 @@ namespace Tests
                     folder = Path.GetDirectoryName(folder);
                 return folder;
             }
+        }
+
+        /// <summary>
+        /// A circle of four cubic curves around the origin, running from (r, 0) towards (0, r).
+        /// </summary>
+        public static BezierSpline Circle(float r)
+        {
+            var k = 0.5523f * r;
+            var spline = new BezierSpline();
+            spline.Add(new BezierCurve(new PointF(r, 0), new PointF(r, k), new PointF(k, r), new PointF(0, r)));
+            spline.Add(new BezierCurve(new PointF(0, r), new PointF(-k, r), new PointF(-r, k), new PointF(-r, 0)));
+            spline.Add(new BezierCurve(new PointF(-r, 0), new PointF(-r, -k), new PointF(-k, -r), new PointF(0, -r)));
+            spline.Add(new BezierCurve(new PointF(0, -r), new PointF(k, -r), new PointF(r, -k), new PointF(r, 0)));
+            return spline;
         }
 
         public static int FreePort()
@@ -42,6 +64,76 @@ namespace Tests
                 Thread.Sleep(20);
             }
             return true;
+        }
+
+        /// <summary>
+        /// The next non-empty frame between 0x01 bytes, as text.
+        /// </summary>
+        public static string ReadFrame(Stream stream)
+        {
+            var frame = new MemoryStream();
+            while (true)
+            {
+                var b = stream.ReadByte();
+                if (b < 0)
+                    return null;
+                if (b != 0x01)
+                    frame.WriteByte((byte)b);
+                else if (frame.Length > 0)
+                    return Encoding.UTF8.GetString(frame.ToArray());
+            }
+        }
+    }
+
+    /// <summary>
+    /// Plays the X2 server on a free loopback port, in the MylapsSDK stand-in's JSON lines.
+    /// </summary>
+    public sealed class X2Server : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private TcpClient _client;
+        private StreamWriter _writer;
+
+        public X2Server()
+        {
+            _listener.Start();
+        }
+
+        public string Hostname
+        {
+            get { return "127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port; }
+        }
+
+        public Stream Stream { get; private set; }
+
+        public void Accept()
+        {
+            _client = _listener.AcceptTcpClient();
+            Stream = _client.GetStream();
+            Stream.ReadTimeout = 5000;
+            _writer = new StreamWriter(Stream) { AutoFlush = true };
+        }
+
+        public void Send(string container, string notify, object items)
+        {
+            _writer.WriteLine(JsonConvert.SerializeObject(new { container, notify, items }));
+        }
+
+        public void SendState(string state)
+        {
+            _writer.WriteLine(JsonConvert.SerializeObject(new { state }));
+        }
+
+        public void Close()
+        {
+            _client.Close();
+        }
+
+        public void Dispose()
+        {
+            if (_client != null)
+                _client.Close();
+            _listener.Stop();
         }
     }
 
