@@ -97,9 +97,12 @@ namespace Tests
         }
 
         [Fact]
-        public async Task PublishedMessagesArriveInOrder()
+        public async Task PublishedMessagesArriveInOrderAndQueuedOnesTogether()
         {
-            var client = await Connected();
+            var socket = new WebSocket(_server.Url);
+            var transport = new RecordingTransport(socket);
+            var client = new FayeClient(transport);
+            await client.Connect();
             var received = new List<int>();
             var all = new TaskCompletionSource<bool>();
             await client.Subscribe("/order", (sender, e) =>
@@ -112,12 +115,32 @@ namespace Tests
             client.QueueFlushed += (sender, e) => flushed.TrySetResult(true);
 
             await client.PublishAsync("/order", "1");
-            for (var i = 2; i <= 5; i++)
-                client.Publish("/order", i.ToString());
+            // Holding the transport keeps the queue from being sent until all four are in it.
+            lock (transport)
+            {
+                for (var i = 2; i <= 5; i++)
+                    client.Publish("/order", i.ToString());
+            }
 
             await Within(all.Task);
             Assert.Equal(new[] { 1, 2, 3, 4, 5 }, received);
             await Within(flushed.Task);
+            Assert.Contains(transport.Sent, x => x.StartsWith("[") && JArray.Parse(x).Count > 1);
+        }
+
+        private class RecordingTransport : WebsocketTransport
+        {
+            public readonly ConcurrentBag<string> Sent = new ConcurrentBag<string>();
+
+            public RecordingTransport(WebSocket socket) : base(socket)
+            {
+            }
+
+            public override bool SendInternal(string message)
+            {
+                Sent.Add(message);
+                return base.SendInternal(message);
+            }
         }
 
         [Fact]
@@ -182,6 +205,34 @@ namespace Tests
                 Assert.Equal("again", message);
                 Assert.True(relay.Accepted >= 2);
             }
+        }
+
+        [Fact]
+        public async Task RestartedServerIsHandshakenAgain()
+        {
+            var port = Support.FreePort();
+            var server = new FayeServer(port);
+            var client = NewClient(server.Url);
+            client.Transport.RetryTimeout = TimeSpan.FromMilliseconds(200);
+            await client.Connect();
+            var firstId = client.ClientId;
+            var received = new TaskCompletionSource<JToken>();
+            await client.Subscribe("/restart", (sender, e) => received.TrySetResult(e.Data));
+
+            server.Dispose();
+            server = new FayeServer(port);
+            var publisher = NewClient(server.Url);
+            await publisher.Connect();
+
+            // The client resubscribes after its new handshake; publish until it hears again.
+            for (var i = 0; i < 50 && !received.Task.IsCompleted; i++)
+            {
+                await publisher.PublishAsync("/restart", "1");
+                await Task.Delay(200);
+            }
+            server.Dispose();
+            Assert.True(received.Task.IsCompleted);
+            Assert.NotEqual(firstId, client.ClientId);
         }
 
         [Fact]

@@ -147,13 +147,17 @@ namespace Tests
         public string Url { get; private set; }
         public int Port { get; private set; }
 
-        public FayeServer()
+        public FayeServer() : this(0)
+        {
+        }
+
+        internal FayeServer(int port)
         {
             var start = new ProcessStartInfo("node", Path.Combine(Support.Root, "stubs", "faye", "server.js"))
             {
                 RedirectStandardOutput = true
             };
-            start.Environment["FAYE_PORT"] = "0";
+            start.Environment["FAYE_PORT"] = port.ToString();
             _process = Process.Start(start);
             var line = _process.StandardOutput.ReadLine();
             Url = line.Substring(line.IndexOf("ws://"));

@@ -409,13 +409,10 @@ namespace SharpBayeux
             {
                 _logger.Warn("Connect attempt unsuccesful");
 
-                // Handshake advice schedules a full Connect after 5 s; Retry advice renegotiates
-                // after the advised interval.
-                if ((_advice.Reconnect == Reconnect.Handshake) && _advice.Reconnect != null)
-                {
-                    ScheduleReconnect();
-                }
-                else if (_advice.Reconnect == Reconnect.Retry)
+                // Retry and Handshake advice renegotiate after the advised interval; the client is
+                // still connected, so a new Connect would be refused, and NegotiateConnection
+                // handshakes again when the advice asks for it.
+                if (_advice.Reconnect == Reconnect.Retry || _advice.Reconnect == Reconnect.Handshake)
                 {
                     Task.Run(async () =>
                     {
