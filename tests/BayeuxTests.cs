@@ -78,10 +78,12 @@ namespace Tests
             receiver.MessageReceived += (sender, e) => viaEvent.TrySetResult(e);
             await receiver.Subscribe("/cars/positions", (sender, e) => viaHandler.TrySetResult(e.Data));
 
-            await publisher.PublishAsync("/cars/positions", "{\"car\":7,\"lap\":3}");
+            _ = Task.Run(() => publisher.PublishAsync("/cars/positions", "{\"car\":7,\"lap\":3}"));
 
-            Assert.Equal(3, (int)(await Within(viaHandler.Task))["lap"]);
-            var received = await Within(viaEvent.Task);
+            // A caller may block after an await, as a program waiting for Enter does.
+            Assert.True(Support.Eventually(() => viaHandler.Task.IsCompleted && viaEvent.Task.IsCompleted));
+            Assert.Equal(3, (int)(await viaHandler.Task)["lap"]);
+            var received = await viaEvent.Task;
             Assert.Equal("/cars/positions", received.Channel);
             Assert.Equal(7, (int)received.Data["car"]);
         }

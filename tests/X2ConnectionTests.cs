@@ -14,10 +14,12 @@ namespace Tests
         private static X2Connection Started(X2Server server)
         {
             var connection = new X2Connection(server.Hostname, "tracker", "secret");
+            var connected = new SemaphoreSlim(0);
+            connection.Connected += (sender, e) => connected.Release();
             connection.Start();
             Assert.Equal(ConnectionState.Connecting, connection.State);
             server.Accept();
-            Assert.True(Support.Eventually(() => connection.State == ConnectionState.Connected));
+            Assert.True(connected.Wait(5000));
             return connection;
         }
 
