@@ -29,16 +29,21 @@ namespace Tests
         }
 
         /// <summary>
-        /// A circle of four cubic curves around the origin, running from (r, 0) towards (0, r).
+        /// A circle of cubic curves, four unless given, around the origin, running from (r, 0)
+        /// towards (0, r).
         /// </summary>
-        public static BezierSpline Circle(float r)
+        public static BezierSpline Circle(float r, int curves = 4)
         {
-            var k = 0.5523f * r;
+            var k = (float)(4.0 / 3 * Math.Tan(Math.PI / (2 * curves))) * r;
+            // The point at the start of curve i, moved d along the tangent there.
+            PointF At(int i, float d)
+            {
+                var a = 2 * Math.PI * i / curves;
+                return new PointF((float)(r * Math.Cos(a) - d * Math.Sin(a)), (float)(r * Math.Sin(a) + d * Math.Cos(a)));
+            }
             var spline = new BezierSpline();
-            spline.Add(new BezierCurve(new PointF(r, 0), new PointF(r, k), new PointF(k, r), new PointF(0, r)));
-            spline.Add(new BezierCurve(new PointF(0, r), new PointF(-k, r), new PointF(-r, k), new PointF(-r, 0)));
-            spline.Add(new BezierCurve(new PointF(-r, 0), new PointF(-r, -k), new PointF(-k, -r), new PointF(0, -r)));
-            spline.Add(new BezierCurve(new PointF(0, -r), new PointF(k, -r), new PointF(r, -k), new PointF(r, 0)));
+            for (var i = 0; i < curves; i++)
+                spline.Add(new BezierCurve(At(i, 0), At(i, k), At(i + 1, -k), At(i + 1, 0)));
             return spline;
         }
 

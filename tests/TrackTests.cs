@@ -118,21 +118,25 @@ namespace Tests
         public void StoredRacingLineCarriesTheCars()
         {
             var racingLines = new RacingLineManager(Directory.CreateTempSubdirectory().FullName);
-            racingLines.RacingLines["Circle"] = Support.Circle(90);
+            racingLines.RacingLines["Circle"] = Support.Circle(90, 8);
             var track = CircleTrack(racingLines);
             var car = CarAt(1, TimeSpan.FromSeconds(1));
 
             var point = track.InterpolateCarPosition(car);
 
             Assert.True(track.RacingLine);
-            Assert.Equal(1f, track.RacingLineLoops.Single(x => x.ID == 2).Location, 2);
+            Assert.Equal(2f, track.RacingLineLoops.Single(x => x.ID == 2).Location, 2);
             Assert.InRange(Math.Sqrt(point.X * point.X + point.Y * point.Y), 89, 91);
+            // The lap distance is measured round the main track of 1000 m.
+            var aroundTheTrack = Math.Atan2(point.Y, point.X) / (2 * Math.PI) * 1000;
+            Assert.InRange(car.LapDistance, aroundTheTrack - 2, aroundTheTrack + 2);
         }
 
         [Fact]
         public void InvertMirrorsTheMainTrackAndItsLoops()
         {
-            var track = CircleTrack();
+            var racingLines = new RacingLineManager(Directory.CreateTempSubdirectory().FullName);
+            var track = CircleTrack(racingLines);
             var before = track.MainTrack.Spline(1);
 
             track.Invert();
@@ -141,6 +145,14 @@ namespace Tests
             Assert.Equal(before.X, track.MainTrack.Spline(3).X, 2);
             Assert.Equal(before.Y, track.MainTrack.Spline(3).Y, 2);
             Assert.Equal(new PointF(100, -50), track.PitLane.Spline(0));
+
+            // The inverted track's racing line, once settled, is stored and carries the loops.
+            var steps = 0;
+            while (!track.RacingLine && steps++ < 5000)
+                track.MainTrack.RacingLine.Get();
+            var line = racingLines.RacingLines["Circle"];
+            Assert.Same(track.MainTrack.RacingLine.Spline, line);
+            Assert.InRange(track.RacingLineLoops.Single(x => x.ID == 2).Location / line.Count, 0.72, 0.78);
         }
 
         [Fact]
@@ -159,10 +171,15 @@ namespace Tests
             Assert.Same(second, track.CurrentSetup);
             Assert.Same(first, track.OtherSetups.Single());
 
+            // A setup without a pit lane inverts its main track alone.
+            track.Invert();
+            Assert.Equal(-50, track.MainTrack.Spline(1).Y, 2);
+
             track.Clear();
             Assert.Equal("empty", track.CurrentSetup.Name);
             Assert.Empty(track.OtherSetups);
             Assert.Empty(track.MainTrack);
+            track.Invert();
         }
     }
 }

@@ -11,7 +11,8 @@ namespace X2Tracker
 {
     /// <summary>
     /// The tracker's start: passings read from the X2 server move the cars along the track, and
-    /// their lap distances go to the External feed's clients five times a second until Enter.
+    /// their lap distances go to the External feed's clients five times a second until Enter,
+    /// while the track's racing line is relaxed.
     /// </summary>
     public static class Program
     {
@@ -79,6 +80,14 @@ namespace X2Tracker
             {
                 track.Cars.ForEach(x => track.InterpolateCarPosition(x));
                 external.SendToAll(new CarsLapDistanceLine(track.Cars));
+                // Until the track has a racing line, one step relaxes it; once it settles, the
+                // track stores it and it is kept in the data folder for the next start.
+                if (!track.RacingLine)
+                {
+                    track.MainTrack.RacingLine.Get();
+                    if (track.RacingLine)
+                        track.RacingLineManager.Save();
+                }
             }
         }
     }

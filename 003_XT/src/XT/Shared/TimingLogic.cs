@@ -527,13 +527,14 @@ namespace XT.Shared
 
         /// <summary>
         /// Reverses segment order and each segment, so travel direction flips, then rebuilds the
-        /// arc tables; cached offsets are not cleared.
+        /// arc tables of a spline that has segments; cached offsets are not cleared.
         /// </summary>
         public void Invert()
         {
             Reverse();
             ForEach(x => x.Invert());
-            CalculateArcLengths();
+            if (Count > 0)
+                CalculateArcLengths();
         }
     }
 }

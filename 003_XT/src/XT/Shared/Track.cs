@@ -193,9 +193,11 @@ namespace XT.Shared
                 car.Speed = Geometry.Distance(location, car.LastPoint) / (ms_since_last_message/1000.0);
                 car.LastPoint = location;
 
-                // The result is scaled by Length/1e6 over the main-track arc length; how Length
-                // relates to the arc length is not shown here.
-                car.LapDistance = (int)Math.Round( (MainTrack.Distance(StartLocation, interpolPoint) * Length / 1000000f) / MainTrack.ArcLength);
+                // The distance is measured round the main track, so a point on the racing line or
+                // the pit lane is first projected onto it; the result is scaled by Length/1e6 over
+                // the main-track arc length.
+                var mainPoint = track == MainTrack ? interpolPoint : MainTrack.ProjectPoint(location);
+                car.LapDistance = (int)Math.Round( (MainTrack.Distance(StartLocation, mainPoint) * Length / 1000000f) / MainTrack.ArcLength);
                 car.SplineType = type;
                 return location;
             } catch
@@ -325,6 +327,7 @@ namespace XT.Shared
             Loops.Where(x => x.Type == TrackType.MainTrack).ToList().ForEach(x => x.Location = (MainTrack.Count) - x.Location);
             _nextLoops.Clear();
             MainTrack.RacingLine = new RacingLine(MainTrack);
+            MainTrack.RacingLine.ConvertedToSpline += RacingLine_ConvertedToSpline;
         }
     }
 }
