@@ -66,6 +66,13 @@ namespace Tests
 
             Assert.Contains("no transports remaining", error.Message);
             Assert.Equal(ConnectionState.Disconnected, client.State);
+
+            // A server that refuses the handshake is asked once, not again and again.
+            var transport = new RecordingTransport(new WebSocket(_server.Url), "long-polling-by-carrier-pigeon");
+            transport.Socket.Log.Output = (data, file) => { };
+            error = await Assert.ThrowsAsync<HandshakeException>(() => new FayeClient(transport).Connect().WithTimeout(TimeSpan.FromSeconds(10)));
+            Assert.Contains("no transports remaining", error.Message);
+            Assert.Single(transport.Sent, x => x.Contains("/meta/handshake"));
         }
 
         [Fact]
@@ -134,8 +141,16 @@ namespace Tests
         {
             public readonly ConcurrentBag<string> Sent = new ConcurrentBag<string>();
 
-            public RecordingTransport(WebSocket socket) : base(socket)
+            private readonly string[] _connectionTypes;
+
+            public RecordingTransport(WebSocket socket, params string[] connectionTypes) : base(socket)
             {
+                _connectionTypes = connectionTypes;
+            }
+
+            public override IList<string> SupportedConnectionTypes
+            {
+                get { return _connectionTypes.Length > 0 ? _connectionTypes : base.SupportedConnectionTypes; }
             }
 
             public override bool SendInternal(string message)
@@ -183,6 +198,13 @@ namespace Tests
             await Within(stayingGot.Task);
             Thread.Sleep(200);
             Assert.Equal(0, leavingGot);
+
+            // The socket is closed, and the same client can start a new session.
+            Assert.Equal(ConnectionState.Disconnected, leaving.State);
+            var firstId = leaving.ClientId;
+            await leaving.Connect();
+            Assert.Equal(ConnectionState.Connected, leaving.State);
+            Assert.NotEqual(firstId, leaving.ClientId);
         }
 
         [Fact]
@@ -192,6 +214,9 @@ namespace Tests
             {
                 var client = NewClient("ws://127.0.0.1:" + relay.Port + "/faye");
                 client.Transport.RetryTimeout = TimeSpan.FromMilliseconds(200);
+                // A session that was ended and started again recovers as well.
+                await client.Connect();
+                await client.Disconnect();
                 await client.Connect();
                 var publisher = await Connected();
                 var received = new BlockingCollection<string>();
@@ -214,7 +239,9 @@ namespace Tests
         {
             var port = Support.FreePort();
             var server = new FayeServer(port);
-            var client = NewClient(server.Url);
+            var transport = new RecordingTransport(new WebSocket(server.Url));
+            transport.Socket.Log.Output = (data, file) => { };
+            var client = new FayeClient(transport);
             client.Transport.RetryTimeout = TimeSpan.FromMilliseconds(200);
             await client.Connect();
             var firstId = client.ClientId;
@@ -235,6 +262,8 @@ namespace Tests
             server.Dispose();
             Assert.True(received.Task.IsCompleted);
             Assert.NotEqual(firstId, client.ClientId);
+            // The new session holds one connect request open, not two.
+            Assert.Single(transport.Sent, x => x.Contains("/meta/connect") && x.Contains(client.ClientId));
         }
 
         [Fact]

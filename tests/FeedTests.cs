@@ -22,6 +22,8 @@ namespace Tests
             var port = Support.FreePort();
             var external = new External(port);
             external.Start();
+            // Another feed on another port leaves this one's clients alone.
+            new External(Support.FreePort());
             var first = new TcpClient("127.0.0.1", port);
             var second = new TcpClient("127.0.0.1", port);
             second.GetStream().ReadTimeout = 5000;

@@ -63,6 +63,13 @@ namespace Tests
             Assert.Equal(4, line.Count);
             Assert.Equal(saved.RacingLines["Circle"][2].Control1, line[2].Control1);
             Assert.Equal(saved.RacingLines["Circle"].Distance(0, 2), line.Distance(0, 2));
+
+            // A file that can't be read is left as it is.
+            File.WriteAllText(Path.Combine(folder, "rcls"), "{\"Circle\":[");
+            var unread = new RacingLineManager(folder);
+            unread.RacingLines["Oval"] = Support.Circle(50);
+            Assert.False(unread.Save());
+            Assert.Equal("{\"Circle\":[", File.ReadAllText(Path.Combine(folder, "rcls")));
         }
     }
 }

@@ -40,6 +40,8 @@ namespace Tests
             Assert.InRange(circle.UniformInterpolation(0.25f, 0), 0.99, 1.01);
             Assert.InRange(circle.UniformInterpolation(-0.25f, 1), 0, 0.01);
             Assert.InRange(circle.CurvedInterpolation(0.5f, 0, 2), 0.95, 1.05);
+            Assert.InRange(circle.UniformInterpolation(0.5f, 4, 1), 0.49, 0.51);
+            Assert.InRange(circle.CurvedInterpolation(0.5f, 4, 2), 0.95, 1.05);
             Assert.InRange(circle.GetCurvature(1), 0.0099, 0.0111);
         }
 

@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 using XT.Shared;
 using Xunit;
 
-// Car colours come from shared pools, and External keeps a static server: tests run one at a time.
+// Car colours come from shared pools, and the start's feed takes port 20202: tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests

@@ -130,6 +130,11 @@ namespace Tests
             // The lap distance is measured round the main track of 1000 m.
             var aroundTheTrack = Math.Atan2(point.Y, point.X) / (2 * Math.PI) * 1000;
             Assert.InRange(car.LapDistance, aroundTheTrack - 2, aroundTheTrack + 2);
+
+            // New loops are projected onto the line afresh.
+            track.Loops = new List<TrackerLoop> { new TrackerLoop { ID = 5, Location = 0 }, new TrackerLoop { ID = 6, Location = 2 } };
+            point = track.InterpolateCarPosition(CarAt(5, TimeSpan.FromSeconds(1)));
+            Assert.InRange(Math.Sqrt(point.X * point.X + point.Y * point.Y), 89, 91);
         }
 
         [Fact]
@@ -145,6 +150,9 @@ namespace Tests
             Assert.Equal(before.X, track.MainTrack.Spline(3).X, 2);
             Assert.Equal(before.Y, track.MainTrack.Spline(3).Y, 2);
             Assert.Equal(new PointF(100, -50), track.PitLane.Spline(0));
+            // Loop 1 now stands at the very end of the spline's parameter.
+            var point = track.InterpolateCarPosition(CarAt(1, TimeSpan.FromSeconds(1)));
+            Assert.InRange(Math.Sqrt(point.X * point.X + point.Y * point.Y), 99, 101);
 
             // The inverted track's racing line, once settled, is stored and carries the loops.
             var steps = 0;

@@ -91,21 +91,26 @@ namespace SharpBayeux
             {
                 // A handshake is needed when no client id is held yet or the server advised a
                 // fresh handshake; otherwise the existing session is reused.
+                var connectSent = false;
                 if ((String.IsNullOrEmpty(ClientId)) || (_advice.Reconnect == Reconnect.Handshake))
                 {
-                    await Handshake(Transport, _connectToken.Token);
+                    connectSent = await Handshake(Transport, _connectToken.Token);
                 }
                 // Every channel in _subscribedChannels is subscribed again, because after a
-                // reconnect the server may not know them.
-                foreach (KeyValuePair<string, List<EventHandler<MessageReceivedArgs>>> channel in _subscribedChannels)
+                // reconnect the server may not know them; the channels are copied first, so a
+                // subscribe meanwhile does not break the loop.
+                List<KeyValuePair<string, List<EventHandler<MessageReceivedArgs>>>> channels;
+                lock (_subscribedChannelsLock)
+                    channels = _subscribedChannels.ToList();
+                foreach (KeyValuePair<string, List<EventHandler<MessageReceivedArgs>>> channel in channels)
                 {
                     var subRequest = new SubscriptionRequestMessage(ClientId, channel.Key, NextMessageId().ToString(CultureInfo.InvariantCulture));
                     _logger.Debug("Resubscribing to channel '{0}'", channel.Key);
                     await ExecuteSynchronousMessage<SubscriptionResponseMessage>(subRequest);
                 }
-                // Connect is sent only once a client id exists; a failed handshake leaves ClientId
-                // empty and skips it.
-                if (!String.IsNullOrEmpty(ClientId))
+                // Connect is sent only once a client id exists and a successful handshake has not
+                // sent it already; a failed handshake leaves ClientId empty and skips it.
+                if (!connectSent && !String.IsNullOrEmpty(ClientId))
                 {
                     SendConnect();
                     OnConnected();
@@ -146,9 +151,10 @@ namespace SharpBayeux
                         await transport.Connect().WithCancellation(_connectToken.Token);
 
                         _connectToken.Token.ThrowIfCancellationRequested();
-                        // An unsuccessful handshake that throws nothing does not remove the
-                        // transport, so the same first transport is tried again.
-                        if (!await Handshake(transport, _connectToken.Token)) continue;
+                        // An unsuccessful handshake drops the transport like any other failure
+                        // below, so the next transport is tried.
+                        if (!await Handshake(transport, _connectToken.Token))
+                            throw new HandshakeException("handshake refused");
                         transport.Connected += TransportReconnected;
                         transport.RetryEnabled = RetryEnabled;
                         // The reconnect timer is stopped once a session is up, so it does not
@@ -330,7 +336,7 @@ namespace SharpBayeux
             // Cancelling the token aborts any running Connect or scheduled reconnect.
             _connectToken.Cancel();
 
-            lock (_subscribedChannels)
+            lock (_subscribedChannelsLock)
             {
                 _subscribedChannels.Clear();
             }
@@ -350,7 +356,7 @@ namespace SharpBayeux
             if (Transport.State == ConnectionState.Connected)
             {
                 var closedTcs = new TaskCompletionSource<bool>();
-                // The handler and closedTcs are never awaited.
+                // closedTcs completes when the transport reports the socket closed.
                 EventHandler closeHandler = ( sender, args) => closedTcs.TrySetResult(true);
 
                 // Server freaks out if we just rip the connection out
@@ -363,10 +369,13 @@ namespace SharpBayeux
                     var response = await ExecuteSynchronousMessage<DisconnectResponseMessage>(request, TimeSpan.FromSeconds(1.0));
                     var disconnectResponseMessage = response;
 
-                    if (!disconnectResponseMessage.Successful)
+                    // After a successful reply the server may close the socket itself; the
+                    // transport is closed here when it has not within 1 s, or when the reply is
+                    // unsuccessful, waiting at most 1 s more.
+                    if (disconnectResponseMessage.Successful)
+                        await Task.WhenAny(closedTcs.Task, Task.Delay(TimeSpan.FromSeconds(1.0)));
+                    if (!closedTcs.Task.IsCompleted)
                     {
-                        // Only an unsuccessful reply closes the transport here, waiting at most 1
-                        // s.
                         Task disconnectTask = Transport.Disconnect();
                         await disconnectTask.WithTimeout(TimeSpan.FromSeconds(1.0));
                     }
@@ -397,6 +406,8 @@ namespace SharpBayeux
 
                 _messageCallbacks.Clear();
             }
+            // The session is over, so the next Connect handshakes again.
+            ClientId = null;
         }
 
 
@@ -594,16 +605,22 @@ namespace SharpBayeux
             if (ct != CancellationToken.None)
                 withTimeout = withTimeout.WithCancellation(ct);
 
-            JToken response = await withTimeout;
+            JToken response;
+            try
+            {
+                response = await withTimeout;
+            }
+            finally
+            {
+                lock (_messageCallbacksLock)
+                {
+                    // Removed on success, timeout and cancellation alike.
+                    _messageCallbacks.Remove(message.Id);
+                }
+            }
 
             JToken resultJToken = response;
             var result = resultJToken;
-            lock (_messageCallbacksLock)
-            {
-                // Reached only on success; on timeout or cancellation the entry stays until
-                // Disconnect clears _messageCallbacks.
-                _messageCallbacks.Remove(message.Id);
-            }
 
             return result.ToObject<T>();
         }
@@ -616,9 +633,9 @@ namespace SharpBayeux
             // channel dispatch.
             var isData = message.Value<JToken>("data") == null;
 
-            // Locks the dictionary object itself, not _messageCallbacksLock, so it does not
-            // exclude registration or removal in ExecuteSynchronousMessage and Disconnect.
-            lock (_messageCallbacks)
+            // The same lock as registration and removal in ExecuteSynchronousMessage and
+            // Disconnect.
+            lock (_messageCallbacksLock)
             {
                 if (isData && _messageCallbacks.ContainsKey(id))
                 {
@@ -632,11 +649,9 @@ namespace SharpBayeux
 
         protected int NextMessageId()
         {
-            // The increment and the read are separate steps, so two concurrent callers can both
-            // return the same id; keeping the Interlocked.Increment return value would give each
-            // caller its own number.
-            Interlocked.Increment(ref _messageCounter);
-            return _messageCounter;
+            // The value returned by the increment itself, so concurrent callers each get their own
+            // number.
+            return Interlocked.Increment(ref _messageCounter);
         }
 
         public void DispatchThreadFunc()
@@ -647,7 +662,7 @@ namespace SharpBayeux
                 // Each pass empties the whole shared queue under the lock, then sends outside it
                 // so Enqueue is not blocked by the transport.
                 currentQueue.Clear();
-                lock (_messageQueue)
+                lock (_messageQueueLock)
                 {
                     Tuple<FayeMessage,TaskCompletionSource<bool>> msg;
                     while (_messageQueue.Count > 0)
@@ -688,7 +703,7 @@ namespace SharpBayeux
 
         private void Enqueue(Tuple<FayeMessage, TaskCompletionSource<bool>> msg)
         {
-            lock (_messageQueue)
+            lock (_messageQueueLock)
             {
                 QueueIsEmpty = false;
                 _messageQueue.Enqueue(msg);
@@ -770,7 +785,13 @@ namespace SharpBayeux
                 var mra = new MessageReceivedArgs(dataMessage.ClientId, dataMessage.Channel, dataMessage.Data);
 
                 List<EventHandler<MessageReceivedArgs>> handlers;
-                if (_subscribedChannels.TryGetValue(channel, out handlers))
+                lock (_subscribedChannelsLock)
+                {
+                    // A copy, so a handler added meanwhile does not break the loop below.
+                    if (_subscribedChannels.TryGetValue(channel, out handlers))
+                        handlers = handlers.ToList();
+                }
+                if (handlers != null)
                     handlers.ForEach(handler => handler(this, mra));
 
                 if (MessageReceived != null)

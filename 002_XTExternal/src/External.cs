@@ -11,10 +11,9 @@ namespace XT.External
     public class External
     {
         /// <summary>
-        /// Static, so constructing a second External replaces the server every instance refers to
-        /// and its handlers.
+        /// Each instance has a server of its own.
         /// </summary>
-        private static TcpServerDataSource _server;
+        private TcpServerDataSource _server;
         private readonly Dictionary<Guid, XTProtocol> _protos = new Dictionary<Guid, XTProtocol>(); 
 
         public External(int port = 20202)
@@ -34,7 +33,8 @@ namespace XT.External
         private void ServerOnClientDisconnected(object sender, ClientConnectArgs e)
         {
             //Remove disconnected client
-            _protos.Remove(e.Id);
+            lock (_protos)
+                _protos.Remove(e.Id);
         }
 
         private void ServerOnClientConnected(object sender, ClientConnectArgs e)
@@ -49,14 +49,18 @@ namespace XT.External
             proto.Attach(client);
 
             //Add client to dictionary
-            _protos[e.Id] = proto;
+            lock (_protos)
+                _protos[e.Id] = proto;
         }
 
         public void SendToAll(XTLine line)
         {
-            // ToList snapshots the values so connect or disconnect events changing the dictionary
-            // cannot break this loop.
-            _protos.Values.ToList().ForEach(x =>
+            // ToList snapshots the values, under the lock that connect and disconnect events take,
+            // so they cannot break this loop.
+            List<XTProtocol> protos;
+            lock (_protos)
+                protos = _protos.Values.ToList();
+            protos.ForEach(x =>
             {
                 
                 x.Write(line);

@@ -38,7 +38,7 @@ namespace SharpBayeux.Transports
             }
         }
 
-        private readonly CancellationTokenSource _connectCancellation = new CancellationTokenSource();
+        private CancellationTokenSource _connectCancellation = new CancellationTokenSource();
         
                 
         /// <summary>
@@ -57,6 +57,12 @@ namespace SharpBayeux.Transports
         public override async Task Connect()
         {
             Logger.Debug("Connecting to websocket");
+            // After a Disconnect the transport starts afresh, so retries are possible again.
+            if (_connectCancellation.IsCancellationRequested)
+            {
+                _connectCancellation = new CancellationTokenSource();
+                _retryScheduled = false;
+            }
             var tcs = new TaskCompletionSource<bool>();
             EventHandler onOpen = (sender, args) => tcs.TrySetResult(true);
             Exception exception = null;
@@ -98,7 +104,8 @@ namespace SharpBayeux.Transports
                 Logger.Info("Transport connected");
 
                 // Close handling is attached only after a successful open, so a failed connect
-                // never triggers SocketClosed.
+                // never triggers SocketClosed, and once, however often the socket reconnects.
+                Socket.OnClose -= SocketClosed;
                 Socket.OnClose += SocketClosed;
                 OnConnected();
             }
@@ -213,6 +220,9 @@ namespace SharpBayeux.Transports
 
         public override void Dispose()
         {
+            // The close below must not schedule a reconnect.
+            RetryEnabled = false;
+            _connectCancellation.Cancel();
             if (_socket != null)
             {
                 _socket.Close(CloseStatusCode.Normal);

@@ -85,8 +85,8 @@ namespace X2Tracker
                 if (!track.RacingLine)
                 {
                     track.MainTrack.RacingLine.Get();
-                    if (track.RacingLine)
-                        track.RacingLineManager.Save();
+                    if (track.RacingLine && !track.RacingLineManager.Save())
+                        Console.WriteLine("Could not keep the racing line in {0}", Persistence.DataFolder);
                 }
             }
         }

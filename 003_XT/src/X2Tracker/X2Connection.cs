@@ -108,8 +108,8 @@ namespace X2Tracker
             // Wakes the loop so it sees the cleared flag instead of blocking in WaitOne.
             _are.Set();
 
-            // Waits at most 100 ms for the loop to exit before aborting; the abort is caught
-            // inside X2Loop and any failure of Abort itself is ignored.
+            // Waits 100 ms for the loop to exit before aborting; where Abort is not supported, it
+            // waits for the loop to end, so no old loop runs beside a new one.
             if (_x2LoopThread != null &&
                 _x2LoopThread.Join(100) == false)
             {
@@ -120,7 +120,7 @@ namespace X2Tracker
                 }
                 catch
                 {
-                    
+                    _x2LoopThread.Join();
                 }
             }
 
@@ -175,9 +175,9 @@ namespace X2Tracker
                         // full lists are not missed.
                         mta.Connect(Hostname, Username, Password);
 
-                        // Resend replays event data from this fixed local time onward, converted
-                        // to UTC, so passings since then arrive as adds before live ones.
-                        using (var ed = mta.CreateEventDataLiveWithResend(new DateTime(2015, 4, 4, 9, 0, 0, DateTimeKind.Local).ToUniversalTime()))
+                        // Resend replays event data from the moment of this start, so passings
+                        // from before it are not raised again as new ones.
+                        using (var ed = mta.CreateEventDataLiveWithResend(DateTime.UtcNow))
                         {
                             ed.SubscribeToEventData(MTAEVENTDATA.DECODER_STATUS);
                             ed.SubscribeToEventData(MTAEVENTDATA.LOOPTRIGGER);

@@ -12,6 +12,7 @@ namespace XT.Shared
     public class RacingLineManager
     {
         private string _datafolder;
+        private bool _unreadable;
         
         public Dictionary<string, BezierSpline> RacingLines { get; set; }
 
@@ -26,32 +27,44 @@ namespace XT.Shared
 
         public void Load()
         {
-            // A file that is missing or unreadable leaves the dictionary as it was; no error is
-            // raised.
+            // A missing file or folder leaves the dictionary as it was; a file that exists but
+            // cannot be read leaves it too, and Save then keeps that file rather than overwrite it.
             try
             {
                 var json = File.ReadAllText(Path.Combine(_datafolder, _filename));
                 // If the file holds the JSON literal null, RacingLines becomes null;
                 // Track.RacingLine checks for that case.
                 RacingLines = JsonConvert.DeserializeObject<Dictionary<string, BezierSpline>>(json);
+                _unreadable = false;
+            }
+            catch (FileNotFoundException)
+            {
+            }
+            catch (DirectoryNotFoundException)
+            {
             }
             catch (Exception)
             {
+                _unreadable = true;
             }
         }
 
         /// <summary>
-        /// Write failures are swallowed, so a failed save is silent.
+        /// Returns false when the file could not be written, or was not read.
         /// </summary>
-        public void Save()
+        public bool Save()
         {
+            if (_unreadable)
+                return false;
             try
             {
                 var json = JsonConvert.SerializeObject(RacingLines);
                 File.WriteAllText(Path.Combine(_datafolder, _filename), json);
+                return true;
             }
             catch
             {
+                return false;
             }
         }
     }

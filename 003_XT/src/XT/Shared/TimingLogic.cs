@@ -186,7 +186,8 @@ namespace XT.Shared
         }
         /// <summary>
         /// Moves from t0 by fraction df of the arc distance t0→t1 using the cumulative length
-        /// table, wrapping past the end; e.g. df=0.5 lands halfway along that stretch.
+        /// table, wrapping past the end like Distance, so t0 = Count starts at 0; e.g. df=0.5
+        /// lands halfway along that stretch.
         /// </summary>
         public float UniformInterpolation(float df, float t0, float t1)
         {
@@ -195,7 +196,7 @@ namespace XT.Shared
                 this.CalculateArcLengths();
             }
 
-            float l0 = _arcLengths[(int)Math.Round(t0 / Resolution)];
+            float l0 = _arcLengths[((int)Math.Round(t0 / Resolution)) % _arcLengths.Count];
             float length = Distance(t0, t1);
             float l = (l0 + df * length) % _arcLengths.Last();
             // BinarySearch returns the complement of the next larger entry when l is not present,
@@ -218,7 +219,7 @@ namespace XT.Shared
                 this.CalculateArcLengths();
             }
 
-            float l0 = _arcCurvatures[(int)Math.Round(t0 / Resolution)];
+            float l0 = _arcCurvatures[((int)Math.Round(t0 / Resolution)) % _arcCurvatures.Count];
             float length = ArcCurvature(t0, t1);
             float l = (l0 + df * length) % _arcCurvatures.Last();
             var index = _arcCurvatures.BinarySearch(l);
@@ -229,8 +230,7 @@ namespace XT.Shared
         }
 
         /// <summary>
-        /// Offset polylines are cached per offset value; the cache is never cleared, so it stays
-        /// stale if the spline changes.
+        /// Offset polylines are cached per offset value until the arc tables are rebuilt.
         /// </summary>
         public List<PointF> Offset(float offset)
         {
@@ -281,13 +281,14 @@ namespace XT.Shared
         /// </summary>
         void CalculateArcLengths()
         {
+            _arcOffsets.Clear();
             _arcLengths.Clear();
             _arcCurvatures.Clear();
             var tp = new List<double>();
             var lastPoint = Spline(0);
-            var lastZ = FirstOrderSpline(_apexShift);
+            var lastZ = FirstOrderSpline(_apexShift * Resolution);
             var zu = (new Vector() { x = lastZ.X, y = lastZ.Y}).Unit();
-            var lastT = ((float)(Math.PI * 4 - Math.Atan2(zu.x, zu.y)) % Math.PI) / (Math.PI * 4);
+            var lastT = ((Math.Atan2(zu.x, zu.y) + 2 * Math.PI) % (Math.PI * 2)) / Math.PI;
 
             float l = 0;
             float curve = 0;
@@ -527,7 +528,7 @@ namespace XT.Shared
 
         /// <summary>
         /// Reverses segment order and each segment, so travel direction flips, then rebuilds the
-        /// arc tables of a spline that has segments; cached offsets are not cleared.
+        /// arc tables of a spline that has segments, which drops the cached offsets.
         /// </summary>
         public void Invert()
         {

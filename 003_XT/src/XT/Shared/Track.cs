@@ -62,8 +62,9 @@ namespace XT.Shared
             } set { 
                 _loops = value;
                 // The next-loop cache is keyed by loop instances, so it must be cleared whenever
-                // the loop list changes.
+                // the loop list changes, and the loops are projected onto the racing line afresh.
                 _nextLoops.Clear();
+                RacingLineLoops = new List<TrackerLoop>();
             }
         }
         

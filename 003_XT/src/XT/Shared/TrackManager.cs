@@ -36,6 +36,7 @@ namespace XT.Shared
                     try{
                         TrackNames = args.Result.Split(',').ToList();
                     } catch{}
+                    web.Dispose();
                 };
                 web.DownloadStringAsync(new Uri(HOST + TRACK_MANAGER_LIST_URL));
             } catch { }
@@ -51,7 +52,9 @@ namespace XT.Shared
             {
                 var web = new WebClient();
                 // The track name is inserted into the path as given, without escaping.
-                return web.DownloadStringTaskAsync(new Uri(HOST + string.Format(TRACK_SVG_URL, trackname)));
+                var download = web.DownloadStringTaskAsync(new Uri(HOST + string.Format(TRACK_SVG_URL, trackname)));
+                download.ContinueWith(t => web.Dispose());
+                return download;
             } catch { }
             return null;
         }
