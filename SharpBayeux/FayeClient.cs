@@ -240,13 +240,11 @@ namespace SharpBayeux
         {
             // Reset sequence number
             Interlocked.Exchange(ref _messageCounter, 0);
-            var message = new HandshakeRequestMessage(t.SupportedConnectionTypes, NextMessageId().ToString(CultureInfo.InvariantCulture), "1.0");
+            var message = new HandshakeRequestMessage(t.SupportedConnectionTypes, NextMessageId().ToString(CultureInfo.InvariantCulture), HandshakeRequestMessage.BAYEUX_VERSION_1);
 
             // The timeout comes from the Transport property, not the parameter t; Connect selects
             // t first so the two match there.
-            var response = await ExecuteSynchronousMessage<HandshakeResponseMessage>(message, Transport.HandshakeTimeout, c);
-
-            var handshakeResponseMessage = response;
+            var handshakeResponseMessage = await ExecuteSynchronousMessage<HandshakeResponseMessage>(message, Transport.HandshakeTimeout, c);
             c.ThrowIfCancellationRequested();
 
             if (handshakeResponseMessage.Successful)
@@ -343,12 +341,12 @@ namespace SharpBayeux
 
             lock (_messageQueueLock)
             {
-                foreach (var kvp in _messageQueue)
+                foreach (var msg in _messageQueue)
                 {
                     // Publish without waiting queues a null completion source, so those entries
                     // are skipped.
-                    if (kvp.Item2 != null)
-                        kvp.Item2.TrySetCanceled();
+                    if (msg.Item2 != null)
+                        msg.Item2.TrySetCanceled();
                 }
                 _messageQueue.Clear();
             }
@@ -366,8 +364,7 @@ namespace SharpBayeux
                     var request = new DisconnectRequestMessage(ClientId, NextMessageId().ToString(CultureInfo.InvariantCulture));
                     // The disconnect request gets 1 s; a timeout is swallowed below so Disconnect
                     // still finishes.
-                    var response = await ExecuteSynchronousMessage<DisconnectResponseMessage>(request, TimeSpan.FromSeconds(1.0));
-                    var disconnectResponseMessage = response;
+                    var disconnectResponseMessage = await ExecuteSynchronousMessage<DisconnectResponseMessage>(request, TimeSpan.FromSeconds(1.0));
 
                     // After a successful reply the server may close the socket itself; the
                     // transport is closed here when it has not within 1 s, or when the reply is
@@ -376,8 +373,7 @@ namespace SharpBayeux
                         await Task.WhenAny(closedTcs.Task, Task.Delay(TimeSpan.FromSeconds(1.0)));
                     if (!closedTcs.Task.IsCompleted)
                     {
-                        Task disconnectTask = Transport.Disconnect();
-                        await disconnectTask.WithTimeout(TimeSpan.FromSeconds(1.0));
+                        await Transport.Disconnect().WithTimeout(TimeSpan.FromSeconds(1.0));
                     }
                 }
                 catch (BayeuxException) { }
@@ -472,9 +468,7 @@ namespace SharpBayeux
         public async Task PublishAsync(String channel, String jsonData, bool wait=true)
         {
             _logger.Trace("Publishing to channel '{0}' message '{1}'", channel, jsonData);
-            DataMessage dataMessage;
-            var m = new DataMessage(channel, ClientId, jsonData, NextMessageId().ToString(CultureInfo.InvariantCulture));
-            dataMessage = m;
+            var dataMessage = new DataMessage(channel, ClientId, jsonData, NextMessageId().ToString(CultureInfo.InvariantCulture));
 
             TaskCompletionSource<bool> completionSource = null;
             if (wait)
@@ -495,9 +489,7 @@ namespace SharpBayeux
                 var subscriptionRequest = new SubscriptionRequestMessage(ClientId, channel, NextMessageId().ToString(CultureInfo.InvariantCulture));
                 _logger.Debug("Subscribing to channel '{0}'", channel);
 
-                SubscriptionResponseMessage subscribeResponseMessage;
-                SubscriptionResponseMessage response = await ExecuteSynchronousMessage<SubscriptionResponseMessage>(subscriptionRequest);
-                subscribeResponseMessage = response;
+                var subscribeResponseMessage = await ExecuteSynchronousMessage<SubscriptionResponseMessage>(subscriptionRequest);
                 if (!subscribeResponseMessage.Successful)
                     throw new BayeuxException(subscribeResponseMessage.Error);
             }
@@ -537,8 +529,7 @@ namespace SharpBayeux
             _logger.Debug("Unsubscribing from channel '{0}'", channel);
 
             var unsubscribeRequest = new UnsubscribeRequestMessage(ClientId, channel, NextMessageId().ToString(CultureInfo.InvariantCulture));
-            UnsubscribeResponseMessage response = await ExecuteSynchronousMessage<UnsubscribeResponseMessage>(unsubscribeRequest);
-            var unsubscribeResponseMessage = response;
+            var unsubscribeResponseMessage = await ExecuteSynchronousMessage<UnsubscribeResponseMessage>(unsubscribeRequest);
             if (!unsubscribeResponseMessage.Successful)
                 throw new BayeuxException(unsubscribeResponseMessage.Error);
 
@@ -619,10 +610,7 @@ namespace SharpBayeux
                 }
             }
 
-            JToken resultJToken = response;
-            var result = resultJToken;
-
-            return result.ToObject<T>();
+            return response.ToObject<T>();
         }
 
         private bool HandleSynchronousReply(JToken message)

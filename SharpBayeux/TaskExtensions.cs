@@ -110,16 +110,14 @@ namespace SharpBayeux
 		/// </summary>
 		public static async Task WithCancellation(this Task task, CancellationToken cancellationToken)
 		{
-			Task tcsTask,completedTask;
 			var tcs = new TaskCompletionSource<bool>();
 
             using (cancellationToken.Register(s => ((TaskCompletionSource<bool>)s).TrySetResult(true), tcs))
 			{
-				tcsTask = tcs.Task;
-				completedTask = await Task.WhenAny(task, tcsTask);
+				var completedTask = await Task.WhenAny(task, tcs.Task);
 
 
-				if (completedTask == tcsTask)
+				if (completedTask == tcs.Task)
 					throw new OperationCanceledException(cancellationToken);
 			}
 
@@ -135,8 +133,7 @@ namespace SharpBayeux
 		    using (cancellationToken.Register(s => ((TaskCompletionSource<bool>) s).TrySetResult(true), tcs))
 			{
 				var completedTask = await Task.WhenAny(task, tcs.Task);
-				var tcsTask = tcs.Task;
-				if (completedTask == tcsTask)
+				if (completedTask == tcs.Task)
 					throw new OperationCanceledException(cancellationToken);
 			}
 
