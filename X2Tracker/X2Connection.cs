@@ -130,8 +130,7 @@ namespace X2Tracker
 
             while (_invokeQueue.Count > 0)
             {
-                Action<SDK, EventData> outVal;
-                _invokeQueue.TryDequeue(out outVal);
+                _invokeQueue.TryDequeue(out _);
             }
         }
 
@@ -276,7 +275,7 @@ namespace X2Tracker
             }
         }
 
-        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, AvailableAppliance availableAppliance, SDK arg3)
+        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, AvailableAppliance availableAppliance, SDK sdk)
         {
             
         }
@@ -303,7 +302,7 @@ namespace X2Tracker
             }
         }
 
-        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, List<Transponder> transponders, MTA arg3)
+        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, List<Transponder> transponders, MTA mta)
         {
             switch (mdpNotifyType)
             {
@@ -324,7 +323,7 @@ namespace X2Tracker
             }
         }
 
-        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, List<SystemSetup> systemSetups, MTA arg3)
+        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, List<SystemSetup> systemSetups, MTA mta)
         {
             // Only full lists are kept; change and remove notices for system setups are ignored.
             if (mdpNotifyType != MDP_NOTIFY_TYPE.NOTIFY_LIST)
@@ -357,7 +356,7 @@ namespace X2Tracker
 
         public bool SyncLoops { get; set; }
 
-        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, List<Competitor> competitors, MTA arg3)
+        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, List<Competitor> competitors, MTA mta)
         {
             switch (mdpNotifyType)
             {
@@ -378,7 +377,7 @@ namespace X2Tracker
             }
         }
 
-        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, List<Loop> loops, MTA arg3)
+        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, List<Loop> loops, MTA mta)
         {
             // Loops are only replaced on a full list, and no PropertyChanged is raised.
             if (mdpNotifyType != MDP_NOTIFY_TYPE.NOTIFY_LIST)
@@ -389,7 +388,7 @@ namespace X2Tracker
             Loops = loops;
         }
 
-        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, List<Segment> segments, MTA arg3)
+        private void NotifyHandlers(MDP_NOTIFY_TYPE mdpNotifyType, List<Segment> segments, MTA mta)
         {
             if (mdpNotifyType == MDP_NOTIFY_TYPE.NOTIFY_LIST)
             {
@@ -419,15 +418,15 @@ namespace X2Tracker
         /// Only adds are reported. Each passing is matched to the first competitor whose main
         /// transponder equals its transponder ID; with no match the competitor is null.
         /// </summary>
-        private void NotifyPassing(MDP_NOTIFY_TYPE arg1, List<Passing> arg2, EventData eventData)
+        private void NotifyPassing(MDP_NOTIFY_TYPE mdpNotifyType, List<Passing> passings, EventData eventData)
         {
-            if (arg1 != MDP_NOTIFY_TYPE.NOTIFY_ADD)
+            if (mdpNotifyType != MDP_NOTIFY_TYPE.NOTIFY_ADD)
             {
                 return;
             }
             
 
-            foreach(Passing p in arg2)
+            foreach(Passing p in passings)
             {
                 var comp = Competitors.FirstOrDefault( x => x.MainTransponder == p.TransponderID );
                 // The event is raised on the SDK thread, so handlers must not block or the SDK
