@@ -23,9 +23,9 @@ namespace XT.External
             var contents = JsonConvert.SerializeObject(this);
             // The separator byte frames the JSON on both sides, so a receiver splitting at it gets
             // the JSON as one line between empty ones.
-            var data = new List<byte>{ 0x01 };
+            var data = new List<byte>{ XTProtocol.Separator };
             data.AddRange(Encoding.UTF8.GetBytes(contents).ToList());
-            data.Add(0x01);
+            data.Add(XTProtocol.Separator);
             return data;
         }
 
