@@ -99,10 +99,10 @@ Color.FromArgb(238, 255, 0)
                 {
                     for (int b = 50; b < 255; b += 95)
                     {
-                        // Perceived brightness with 0.299/0.587/0.114 weights; perim is 1 minus
-                        // that brightness on a 0..1 scale.
-                        double perim = 1 - Math.Sqrt(0.299 * r * r + 0.587 * g * g + 0.114 * b * b) / 255;
-                        if (perim >= 0.5)
+                        // Perceived brightness with 0.299/0.587/0.114 weights; darkness is 1
+                        // minus that brightness on a 0..1 scale.
+                        double darkness = 1 - Math.Sqrt(0.299 * r * r + 0.587 * g * g + 0.114 * b * b) / 255;
+                        if (darkness >= 0.5)
                         {
                             result.Add(Color.FromArgb(Math.Min(r, 255), Math.Min(g, 255), Math.Min(b, 255)));
                         }

@@ -88,8 +88,8 @@ namespace XT.Shared
                 // the turn angle at the middle node; its sign gives the direction of the turn.
                 float curvature = bc.Unit().x * ba.Unit().y - bc.Unit().y * ba.Unit().x;
 
-                float forcex = 2/bc.Length * curvature * bc.Unit().y;
-                float forcey = 2/bc.Length * curvature * (-bc.Unit().x);
+                float forcex = _stiffness/bc.Length * curvature * bc.Unit().y;
+                float forcey = _stiffness/bc.Length * curvature * (-bc.Unit().x);
                 
                 // Curvatures is filled only on the first pass, so it keeps the values of the
                 // seeded line and is not updated as the line relaxes.
@@ -214,7 +214,7 @@ namespace XT.Shared
             var s = new BezierSpline();
             for (int i = 0; i < pts.Count; i++)
             {
-                s.Add(new BezierCurve((PointF)pts[i], p1[i], p2[i], (PointF)pts[(i + 1) % pts.Count]));
+                s.Add(new BezierCurve(pts[i], p1[i], p2[i], pts[(i + 1) % pts.Count]));
             }
             return s;
         }

@@ -28,16 +28,16 @@ namespace XT.Shared
 
         public PointF Cubic(float t)
         {
-            float times = 1 - t;
+            float oneMinusT = 1 - t;
 
-            float x = times * times * times * this.Start.X +
-                     3 * times * times * t * this.Control1.X +
-                     3 * times * t * t * this.Control2.X +
+            float x = oneMinusT * oneMinusT * oneMinusT * this.Start.X +
+                     3 * oneMinusT * oneMinusT * t * this.Control1.X +
+                     3 * oneMinusT * t * t * this.Control2.X +
                      t * t * t * this.End.X;
 
-            float y = times * times * times * this.Start.Y +
-                     3 * times * times * t * this.Control1.Y +
-                     3 * times * t * t * this.Control2.Y +
+            float y = oneMinusT * oneMinusT * oneMinusT * this.Start.Y +
+                     3 * oneMinusT * oneMinusT * t * this.Control1.Y +
+                     3 * oneMinusT * t * t * this.Control2.Y +
                      t * t * t * this.End.Y;
 
             return new PointF(x, y);
@@ -49,16 +49,16 @@ namespace XT.Shared
         /// </summary>
         public PointF FirstOrderCubic(float t)
         {
-            float times = 1 - t;
+            float oneMinusT = 1 - t;
 
             var d1 = new PointF(
-                3 * times * times * (this.Control1.X - this.Start.X),
-                3 * times * times * (this.Control1.Y - this.Start.Y)
+                3 * oneMinusT * oneMinusT * (this.Control1.X - this.Start.X),
+                3 * oneMinusT * oneMinusT * (this.Control1.Y - this.Start.Y)
             );
 
             var d2 = new PointF(
-                6 * times * t * (this.Control2.X - this.Control1.X),
-                6 * times * t * (this.Control2.Y - this.Control1.Y)
+                6 * oneMinusT * t * (this.Control2.X - this.Control1.X),
+                6 * oneMinusT * t * (this.Control2.Y - this.Control1.Y)
             );
 
             var d3 = new PointF(
@@ -269,7 +269,7 @@ namespace XT.Shared
             };
 
             Vector unit = normal / normal.Length;
-            Vector v = (Vector)(offset * unit);
+            Vector v = offset * unit;
 
             return new PointF(point.X + v.x, point.Y + v.y);
         }
@@ -284,7 +284,6 @@ namespace XT.Shared
             _arcOffsets.Clear();
             _arcLengths.Clear();
             _arcCurvatures.Clear();
-            var tp = new List<double>();
             var lastPoint = Spline(0);
             var lastZ = FirstOrderSpline(_apexShift * Resolution);
             var zu = (new Vector() { x = lastZ.X, y = lastZ.Y}).Unit();
@@ -292,7 +291,6 @@ namespace XT.Shared
 
             float l = 0;
             float curve = 0;
-            float mtt = 0;
             float t = Resolution;
 
             while (t <= Count)
@@ -306,19 +304,15 @@ namespace XT.Shared
                 // The tangent is sampled _apexShift steps ahead, so curvature entries lead the
                 // position.
                 var z = FirstOrderSpline((t + _apexShift * Resolution) % Count);
-                var tt = (new Vector() {x = z.X, y = z.Y });
 
                 // Heading from Atan2 mapped to 0..2 (in units of π).
-                var curT = ((Math.Atan2(tt.x, tt.y) + 2 * Math.PI) % (Math.PI * 2)) / Math.PI;
+                var curT = ((Math.Atan2(z.X, z.Y) + 2 * Math.PI) % (Math.PI * 2)) / Math.PI;
 
                 // Each step adds at least 0.01 and at most 0.011, so straights still accumulate
                 // and sharp bends are capped.
                 double curveTime = (Math.Max(Math.Min(Math.Abs(curT - lastT), 0.011f), 0.01f));
                 curve = (float)(curve + curveTime);
-                tp.Add(curT);
                 _arcCurvatures.Add(curve);
-
-                mtt = (float)Math.Max(mtt, Math.Abs(curT - lastT));
 
                 lastT = curT;
                 t += Resolution;
@@ -337,33 +331,33 @@ namespace XT.Shared
 
             Vector maxOffsetV = (Vector)Spline(0) - (Vector)Offset(0, maxOffset);
 
-            int dl = 7;
+            int nodeDistance = 7;
             var points = new List<Vector>() { };
-            var ts = new List<float>();
-            var ns = new List<Vector>();
+            var splineLocations = new List<float>();
+            var velocities = new List<Vector>();
 
-            var power = new List<Vector>();
+            var forces = new List<Vector>();
             int lastIndex=0;
             for (int i = 0; i < ArcLengths.Count; i++)
             {
-                // Index 0 always equals lastIndex initially, so the first node lands after dl of
-                // travel, not at t=0.
-                if (ArcLengths[i] - ArcLengths[lastIndex] >= dl)
+                // Index 0 always equals lastIndex initially, so the first node lands after
+                // nodeDistance of travel, not at t=0.
+                if (ArcLengths[i] - ArcLengths[lastIndex] >= nodeDistance)
                 {
                     var p = Spline(i * Resolution);
-                    ts.Add(i * Resolution);
+                    splineLocations.Add(i * Resolution);
                     points.Add(new Vector{ x = p.X, y = p.Y});
-                    power.Add(new Vector());
-                    ns.Add(new Vector());
+                    forces.Add(new Vector());
+                    velocities.Add(new Vector());
                     lastIndex = i;
                 }
             }
 
             int n = points.Count;
-            float forceRate = 1;
-            float powerRate = 2;
-            float posRate = 1;
-            float endRate = 0.1f;
+            float stiffness = 1;
+            float nodeMass = 2;
+            float timestep = 1;
+            float damping = 0.1f;
             int maxStep = 1;
 
             int maxStepPerPoint = 100000;
@@ -381,13 +375,13 @@ namespace XT.Shared
                     for (int i = 0; i < n; i += 2)
                     {
                         points[c] = points[i];
-                        power[c] = power[i];
-                        ns[c] = ns[i];
+                        forces[c] = forces[i];
+                        velocities[c] = velocities[i];
                         c++;
                     }
                     points.RemoveRange(c, points.Count - c);
-                    power.RemoveRange(c, power.Count - c);
-                    ns.RemoveRange(c, ns.Count - c);
+                    forces.RemoveRange(c, forces.Count - c);
+                    velocities.RemoveRange(c, velocities.Count - c);
                     n = points.Count;
                 }
 
@@ -395,7 +389,7 @@ namespace XT.Shared
                 {
                     for (int i = 0; i < n; i++)
                     {
-                        power[i] = new Vector();
+                        forces[i] = new Vector();
                     }    
                     // Each triple of neighbours adds force outward on the ends and twice the
                     // opposite on the middle, so the net force per triple is zero.
@@ -404,44 +398,44 @@ namespace XT.Shared
                         var v1 = points[i];
                         var v = points[(i + 1) % n];
                         var v2 = points[(i + 2) % n];
-                        var D0 = new Vector() { x = v1.x - v.x, y = v1.y - v.y};
-                        var D1 = new Vector() { x = v2.x - v.x, y = v2.y - v.y };
-                        var angle = (float)D1.Unit().x * D0.Unit().y - D1.Unit().y * D0.Unit().x;
-                        var fx = forceRate / D1.Length * angle * D1.Unit().y;
-                        var fy = forceRate / D1.Length * angle * -(D1.Unit().x);
-                        power[i] += new Vector() {x = fx, y = fy };
-                        power[(i + 1) % n] += new Vector(){x = -2 * (fx), y = -2 * (fy)};
-                        power[(i + 2) % n] += new Vector(){ x = fx, y = fy };
+                        var ba = new Vector() { x = v1.x - v.x, y = v1.y - v.y};
+                        var bc = new Vector() { x = v2.x - v.x, y = v2.y - v.y };
+                        var angle = bc.Unit().x * ba.Unit().y - bc.Unit().y * ba.Unit().x;
+                        var fx = stiffness / bc.Length * angle * bc.Unit().y;
+                        var fy = stiffness / bc.Length * angle * -(bc.Unit().x);
+                        forces[i] += new Vector() {x = fx, y = fy };
+                        forces[(i + 1) % n] += new Vector(){x = -2 * (fx), y = -2 * (fy)};
+                        forces[(i + 2) % n] += new Vector(){ x = fx, y = fy };
                     }
 
-                    float err = 0;
+                    float totalDisplacement = 0;
                     for (int i = 0; i < n; i++)
                     {
                         // The force is projected onto the cross-track direction, so points only
                         // move sideways across the track.
-                        Vector dp = (Vector)Offset(ts[i], -maxOffset) - (Vector)Offset(ts[i], maxOffset);
-                        Vector n0 = dp / dp.Length;
+                        Vector maxoff = (Vector)Offset(splineLocations[i], -maxOffset) - (Vector)Offset(splineLocations[i], maxOffset);
+                        Vector limitdir = maxoff / maxoff.Length;
 
-                        power[i] = (power[i].x * n0.x + power[i].y * n0.y) * dp.Unit();
-                        // Velocity update with damping endRate; powerRate scales the force down.
-                        ns[i] += posRate * (power[i] / powerRate - endRate * ns[i]);
+                        forces[i] = (forces[i].x * limitdir.x + forces[i].y * limitdir.y) * maxoff.Unit();
+                        // Velocity update with damping; the force is divided by the node mass.
+                        velocities[i] += timestep * (forces[i] / nodeMass - damping * velocities[i]);
 
-                        Vector aV = points[i] + posRate * ns[i];
-                        PointF p0 = Spline(ts[i]);
-                        Vector directionMovement = aV - (Vector)p0;
+                        Vector newPoint = points[i] + timestep * velocities[i];
+                        PointF splinePoint = Spline(splineLocations[i]);
+                        Vector directionMovement = newPoint - (Vector)splinePoint;
                         // Clamps the displacement from the centre point to the width given by
                         // maxOffset.
                         if (directionMovement.Length > maxOffsetV.Length)
                         {
                             directionMovement = maxOffsetV.Length * directionMovement.Unit();
                         }
-                        err += ((Vector)p0 + directionMovement - points[i]).Length;
+                        totalDisplacement += ((Vector)splinePoint + directionMovement - points[i]).Length;
 
-                        points[i] = (Vector)p0 + directionMovement;
+                        points[i] = (Vector)splinePoint + directionMovement;
                     }
                     // Stops early only when no point moved at all; otherwise runs all
                     // maxStepPerPoint iterations.
-                    if (err == 0)
+                    if (totalDisplacement == 0)
                         break;
                 }
                 simplify = true;
@@ -518,7 +512,7 @@ namespace XT.Shared
                 if (d< minDistance)
                 {
                     res = l;
-                    minDistance = (float)d;
+                    minDistance = d;
                 }
             }
 

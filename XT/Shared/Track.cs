@@ -227,8 +227,8 @@ namespace XT.Shared
             var track = (prevLoop.ID == PitOut) ? TrackType.MainTrack : prevLoop.Type;
             var location = (prevLoop.ID == PitOut) ? PitJoin : prevLoop.Location;
             var sortedLoops = Loops.Where(x => x.Type == track).OrderByDescending(x => x.Location);
-            var loopsSmaller = sortedLoops.Where(x => x.Location > location).ToList();
-            var next = loopsSmaller.Any() ? loopsSmaller.Last() : sortedLoops.Last();
+            var loopsAhead = sortedLoops.Where(x => x.Location > location).ToList();
+            var next = loopsAhead.Any() ? loopsAhead.Last() : sortedLoops.Last();
             _nextLoops[prevLoop] = next;
             return _nextLoops[prevLoop];
         }
